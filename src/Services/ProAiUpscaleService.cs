@@ -203,7 +203,10 @@ public sealed class ProAiUpscaleService : IDisposable
         // or deleted.
         try{if(!File.Exists(path))return (0,0);var d=BitmapDecoder.Create(new Uri(path),BitmapCreateOptions.DelayCreation,BitmapCacheOption.OnLoad);return (d.Frames[0].PixelWidth,d.Frames[0].PixelHeight);}catch{return (0,0);}
     }
-    internal static async Task RunAsync(string executable,IEnumerable<string>arguments,CancellationToken token)
+    /// <summary>
+    /// Returns what the program wrote to standard output; outputLine, when given, sees each line as it comes.
+    /// </summary>
+    internal static async Task<string> RunAsync(string executable,IEnumerable<string>arguments,CancellationToken token,Action<string>? outputLine=null)
     {
         var startInfo=new ProcessStartInfo(executable){UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true};
         foreach(var a in arguments) startInfo.ArgumentList.Add(a);
@@ -213,7 +216,13 @@ public sealed class ProAiUpscaleService : IDisposable
         using var _=token.Register(()=>{try{if(!process.HasExited)process.Kill(true);}catch{}});
         // Both pipes are drained while waiting. A full stdout or stderr buffer would otherwise
         // block the process. The error message keeps only the last 1400 characters of stderr.
-        var error=process.StandardError.ReadToEndAsync(token);var output=process.StandardOutput.ReadToEndAsync(token);await process.WaitForExitAsync(token);string text=await error;await output;token.ThrowIfCancellationRequested();if(process.ExitCode!=0)throw new IOException(T("Media processing failed. {0}",text[^Math.Min(1400,text.Length)..]));
+        var error=process.StandardError.ReadToEndAsync(token);var output=outputLine is null?process.StandardOutput.ReadToEndAsync(token):ReadLinesAsync(process.StandardOutput,outputLine,token);await process.WaitForExitAsync(token);string text=await error;string result=await output;token.ThrowIfCancellationRequested();if(process.ExitCode!=0)throw new IOException(T("Media processing failed. {0}",text[^Math.Min(1400,text.Length)..]));return result;
+    }
+    private static async Task<string> ReadLinesAsync(StreamReader reader,Action<string> outputLine,CancellationToken token)
+    {
+        var all=new StringBuilder();
+        while(await reader.ReadLineAsync(token) is { } line){all.AppendLine(line);outputLine(line);}
+        return all.ToString();
     }
 
     public void Dispose()

@@ -1,0 +1,26 @@
+using System.IO;
+
+namespace FreeVideoConverter.Services;
+
+/// <summary>The user-chosen folders of the optional DVD (dvdauthor, spumux, mkisofs) and Blu-ray (tsMuxeR) tools.</summary>
+public sealed class DiscToolLocator
+{
+    public static readonly string[] DvdTools = ["dvdauthor.exe", "spumux.exe", "mkisofs.exe"];
+    public const string BluRayTool = "tsMuxeR.exe";
+
+    public DiscToolLocator()
+    {
+        var settings = new AppSettingsService().Load();
+        (ToolDirectory, BluRayToolDirectory) = (settings.DvdToolsDirectory, settings.BluRayToolsDirectory);
+    }
+
+    public string ToolDirectory { get; }
+    public string BluRayToolDirectory { get; }
+    public bool IsDvdConfigured => IsConfigured(ToolDirectory, DvdTools);
+    public bool IsBluRayConfigured => IsConfigured(BluRayToolDirectory, BluRayTool);
+
+    public static bool IsConfigured(string directory, params string[] files) =>
+        !string.IsNullOrWhiteSpace(directory) && Directory.Exists(directory) && files.All(file => File.Exists(Path.Combine(directory, file)));
+
+    public string DvdTool(string name) => Path.Combine(ToolDirectory, name);
+}
