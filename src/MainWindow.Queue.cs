@@ -21,7 +21,7 @@ public partial class MainWindow
     private void InitializeProWorkspace()
     {
         FillOutputTargets();
-        RestoreCompressionControls();
+        RestoreSavedControls();
         InitializePresetPanel();
     }
 
@@ -101,7 +101,7 @@ public partial class MainWindow
         EmptyQueueText.Visibility = _mediaItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         QueueCountText.Text = T("{0} file(s) in the queue, {1} included", _mediaItems.Count, included.Count);
         ConvertButton.IsEnabled = _isConverting || included.Count > 0 && File.Exists(_locator.FfmpegPath);
-        CreateDvdButton.IsEnabled = CreateBluRayButton.IsEnabled = !_isConverting && included.Any(item => item.HasVideo);
+        CreateDvdButton.IsEnabled = CreateBluRayButton.IsEnabled = !_isConverting && DiscItems.Count > 0;
         foreach (var target in _outputTargets)
         {
             var targetPreset = PresetCatalog.All.First(candidate => candidate.Id == target.Definition.Id);

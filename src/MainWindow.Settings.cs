@@ -27,7 +27,7 @@ public partial class MainWindow
         combo.SelectedIndex = match is null ? fallbackIndex : combo.Items.IndexOf(match);
     }
 
-    private void RestoreCompressionControls()
+    private void RestoreSavedControls()
     {
         SelectComboByContent(RateModeCombo, _rateMode.ToString(), 0);
         SelectComboByContent(JoinStrategyCombo, _joinStrategy.ToString(), 0);
