@@ -87,8 +87,6 @@ public static class FfmpegCommandBuilder
         if (preset.IsRemux) return new(true, "The output format copies the streams.");
         if (preset.SupportsVideo && (!item.HasVideo || Family(preset.VideoEncoder) != item.VideoCodec))
             return new(false, "The video codec differs from the output format.");
-        if (!preset.SupportsVideo && item.HasVideo && preset.AudioEncoder is null)
-            return new(false, "The output format has no stream to copy.");
         var audio = KeptAudioTracks(item, settings);
         if (audio.Any(index => Family(preset.AudioEncoder) != ((index < item.AudioTracks.Count ? item.AudioTracks[index].Codec : null) ?? item.AudioCodec)))
             return new(false, "The audio codec differs from the output format.");
