@@ -66,22 +66,14 @@ public partial class MainWindow
 
     private void SaveSettings()
     {
-        _appSettings.LastPresetId = (PresetCombo.SelectedItem as ConversionPreset)?.Id ?? _appSettings.LastPresetId;
-        _appSettings.OutputDirectory = OutputFolderText.Text.Trim();
-        _appSettings.Resolution = ComboValue(ResolutionCombo);
-        _appSettings.FrameRate = ComboValue(FrameRateCombo);
-        _appSettings.AudioBitrate = int.TryParse(ComboValue(AudioBitrateCombo).Split(' ')[0], out var audioBitrate) ? audioBitrate : 192;
-        _appSettings.Quality = (int)QualitySlider.Value;
-        _appSettings.UseHardwareAcceleration = HardwareCheck.IsChecked == true;
-        _appSettings.PreserveMetadata = MetadataCheck.IsChecked == true;
-        _appSettings.PreserveAllTracks = TracksCheck.IsChecked == true;
-        _appSettings.HdrHandling = ComboValue(HdrCombo);
-        _appSettings.RateMode = _rateMode.ToString();
-        _appSettings.JoinStrategy = _joinStrategy.ToString();
-        _appSettings.VideoBitrateKbps = _videoBitrateKbps;
-        _appSettings.TargetSizeMb = _targetSizeMb;
-        _appSettings.TwoPass = _twoPass;
-        _appSettings.EncodingOptions = _proEncodingOptions;
+        // Read through the same control mapping that conversions use.
+        var current = CreateCurrentSettings(PresetCombo.SelectedItem as ConversionPreset ?? PresetCatalog.All[0], OutputFolderText.Text.Trim(), false);
+        _appSettings.LastPresetId = current.Preset.Id;
+        (_appSettings.OutputDirectory, _appSettings.Resolution, _appSettings.FrameRate) = (current.OutputDirectory, current.Resolution, current.FrameRate);
+        (_appSettings.AudioBitrate, _appSettings.Quality, _appSettings.UseHardwareAcceleration) = (current.AudioBitrate, current.Quality, current.UseHardwareAcceleration);
+        (_appSettings.PreserveMetadata, _appSettings.PreserveAllTracks, _appSettings.HdrHandling) = (current.PreserveMetadata, current.PreserveAllTracks, current.HdrHandling.ToString());
+        (_appSettings.RateMode, _appSettings.JoinStrategy, _appSettings.TwoPass) = (current.RateMode.ToString(), current.JoinStrategy.ToString(), current.TwoPass);
+        (_appSettings.VideoBitrateKbps, _appSettings.TargetSizeMb, _appSettings.EncodingOptions) = (current.VideoBitrateKbps, current.TargetSizeMb, current.EncodingOptions);
         _appSettings.Language = LocalizationService.Current.LanguageCode;
         _appSettings.DarkTheme = ThemeService.Current.IsDark;
         try { _settingsService.Save(_appSettings); }
