@@ -58,10 +58,15 @@ public class ConversionTests
         item.AudioTracks[0] = item.AudioTracks[0] with { Language = "fra", IsDefault = true };
         item.AudioTracks[1] = item.AudioTracks[1] with { IsSelected = false };
 
-        var result = await ProbeAsync(await new ConversionService(Locator).ConvertAsync(item, new ConversionSettings { Preset = Mp4 }, CancellationToken.None));
+        var settings = new ConversionSettings { Preset = Mp4, JoinStrategy = JoinStrategy.FastConcat };
+        var service = new ConversionService(Locator);
 
-        Assert.Equal(1, result.AudioTrackCount);
-        Assert.Equal("fra", result.AudioTracks[0].Language);
+        foreach (var output in new[] { await service.ConvertAsync(item, settings, CancellationToken.None), await service.JoinAsync([item, item], settings, CancellationToken.None) })
+        {
+            var result = await ProbeAsync(output);
+            Assert.Equal(1, result.AudioTrackCount);
+            Assert.Equal("fra", result.AudioTracks[0].Language);
+        }
     }
 
     [Fact]
@@ -69,7 +74,7 @@ public class ConversionTests
     {
         var folder = TestEnvironment.NewFolder();
         var source = TestEnvironment.MakeClip(Path.Combine(folder, "noisy.mkv"), "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=25:duration=8,noise=alls=30:allf=t",
-            "-f", "lavfi", "-i", "sine=duration=8", "-c:v", "mpeg4", "-q:v", "2", "-c:a", "mp2");
+            "-f", "lavfi", "-i", "sine=duration=8", "-c:v", "libx264", "-qp", "10", "-c:a", "aac");
         var item = await ProbeAsync(source);
         var settings = new ConversionSettings { Preset = Mp4, RateMode = EncodingRateMode.TargetSize, TargetSizeMb = 2, TwoPass = true, AudioBitrate = 128 };
 

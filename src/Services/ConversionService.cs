@@ -56,7 +56,7 @@ public sealed class ConversionService(FfmpegLocator locator)
             if (parts.Count == 1 && !join)
                 await EncodeAsync(parts[0], settings, preset, temporary, work, null, null, null, seconds => Report(parts[0].Item, seconds, total), token);
             else if (join && settings.JoinStrategy == JoinStrategy.FastConcat)
-                await ConcatAsync(parts, settings, preset, temporary, work, seconds => Report(null, seconds, total), token);
+                await ConcatAsync(parts, settings, preset, temporary, work, seconds => Report(null, seconds, total), token, parts[0].Item);
             else
                 await ConcatAsync(await EncodePartsAsync(parts, settings, preset, work, join, total, token), settings, preset, temporary, work, _ => { }, token);
             token.ThrowIfCancellationRequested();
@@ -104,7 +104,8 @@ public sealed class ConversionService(FfmpegLocator locator)
     }
 
     /// <summary>Stream-copies parts in order through ffmpeg's concat list, which also carries each part's cut points.</summary>
-    private async Task ConcatAsync(List<Part> parts, ConversionSettings settings, ConversionPreset preset, string output, string work, Action<double> progress, CancellationToken token)
+    private async Task ConcatAsync(List<Part> parts, ConversionSettings settings, ConversionPreset preset, string output, string work, Action<double> progress, CancellationToken token,
+        MediaItem? source = null)
     {
         var list = Path.Combine(work, "concat.txt");
         var lines = new List<string> { "ffconcat version 1.0" };
@@ -117,8 +118,22 @@ public sealed class ConversionService(FfmpegLocator locator)
         await File.WriteAllLinesAsync(list, lines, token);
         var arguments = new List<string> { "-hide_banner", "-nostdin", "-loglevel", "error", "-progress", "pipe:1", "-nostats", "-y", "-f", "concat", "-safe", "0", "-i", list };
         if (preset.SupportsVideo) arguments.AddRange(["-map", "0:v:0?"]);
-        arguments.AddRange(["-map", settings.PreserveAllTracks && preset.CanContainMultipleAudioTracks ? "0:a?" : "0:a:0?"]);
-        if (settings.PreserveAllTracks && preset.SupportsVideo && preset.Extension == ".mkv") arguments.AddRange(["-map", "0:s?"]);
+        var subtitles = settings.PreserveAllTracks && preset.SupportsVideo && preset.Extension == ".mkv";
+        if (source is null)
+        {
+            arguments.AddRange(["-map", settings.PreserveAllTracks && preset.CanContainMultipleAudioTracks ? "0:a?" : "0:a:0?"]);
+            if (subtitles) arguments.AddRange(["-map", "0:s?"]);
+        }
+        else
+        {
+            // Sources read in place keep the first item's chosen tracks with their edits, as a single conversion does.
+            var audio = FfmpegCommandBuilder.KeptAudioTracks(source, settings);
+            var kept = subtitles ? FfmpegCommandBuilder.KeptSubtitleTracks(source, preset.Extension) : [];
+            foreach (var index in audio) arguments.AddRange(["-map", $"0:a:{index}"]);
+            foreach (var index in kept) arguments.AddRange(["-map", $"0:s:{index}"]);
+            FfmpegCommandBuilder.AddTrackMetadata(arguments, "a", audio, source.AudioTracks);
+            FfmpegCommandBuilder.AddTrackMetadata(arguments, "s", kept, source.SubtitleTracks);
+        }
         arguments.AddRange(["-c", "copy"]);
         arguments.AddRange(settings.PreserveMetadata ? ["-map_metadata", "0"] : ["-map_metadata", "-1"]);
         if (preset.Extension is ".mp4" or ".m4v" or ".mov") arguments.AddRange(["-movflags", "+faststart"]);

@@ -187,6 +187,8 @@ public static class FfmpegCommandBuilder
             var kbps = videoKbps ?? VideoBitrateKbps(item, settings, TotalAudioBitrateKbps(item, settings, preset));
             arguments.AddRange(["-b:v", $"{kbps}k"]);
         }
+        // The null muxer of pass 1 passes frames through while pass 2's muxer may drop or repeat them; both passes must encode the same frames.
+        if (pass > 0) arguments.AddRange(["-fps_mode", "cfr"]);
         if (pass > 0)
             arguments.AddRange(encoder == "libx265" ? ["-x265-params", $"pass={pass}:stats={passLog}"] : ["-pass", pass.ToString(CultureInfo.InvariantCulture), "-passlogfile", passLog!]);
     }
@@ -216,14 +218,14 @@ public static class FfmpegCommandBuilder
         if (joinedPart) arguments.AddRange(["-ar", "48000"]);
     }
 
-    private static List<int> KeptSubtitleTracks(MediaItem item, string extension) =>
+    internal static List<int> KeptSubtitleTracks(MediaItem item, string extension) =>
         Enumerable.Range(0, item.SubtitleTrackCount)
             .Where(index => index >= item.SubtitleTracks.Count || item.SubtitleTracks[index].IsSelected)
             // MP4 and WebM take only text subtitles, converted to their own format.
             .Where(index => extension is not (".mp4" or ".m4v" or ".mov" or ".webm") || index < item.SubtitleCodecs.Count && TextSubtitleCodecs.Contains(item.SubtitleCodecs[index]))
             .ToList();
 
-    private static void AddTrackMetadata(List<string> arguments, string kind, List<int> kept, List<MediaTrackMetadata> tracks)
+    internal static void AddTrackMetadata(List<string> arguments, string kind, List<int> kept, List<MediaTrackMetadata> tracks)
     {
         for (var output = 0; output < kept.Count; output++)
         {
