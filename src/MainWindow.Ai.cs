@@ -37,7 +37,7 @@ public partial class MainWindow
                 Closed += (_, _) => _aiService.Dispose();
             }
             var output = OutputFolderText.Text.Trim() is { Length: > 0 } folder ? folder : Path.GetDirectoryName(item.FilePath) ?? string.Empty;
-            var result = await _aiService.UpscaleAsync(item, int.Parse(ComboValue(AiFactorCombo)), cpu: true, output, ComboValue(AiContainerCombo), sample,
+            var result = await _aiService.UpscaleAsync(item, int.Parse(ComboValue(AiFactorCombo)), cpu: false, output, ComboValue(AiContainerCombo), sample,
                 new Progress<ProAiProgress>(progress => { AiProgress.Value = progress.Percent; AiStatusText.Text = progress.Message; }), _aiCancellation.Token);
             AiOriginalImage.Source = LoadPreview(result.OriginalFrame);
             AiEnhancedImage.Source = LoadPreview(result.EnhancedFrame);

@@ -18,6 +18,7 @@ public partial class MainWindow
     {
         if (IsLoaded && !_isConverting)
             SaveSettings();
+        UpdateProDestinationHelp();
     }
 
     private ConversionSettings ProSettingsFor(MediaItem item)

@@ -76,6 +76,9 @@ public partial class MainWindow
         (_appSettings.VideoBitrateKbps, _appSettings.TargetSizeMb, _appSettings.EncodingOptions) = (current.VideoBitrateKbps, current.TargetSizeMb, current.EncodingOptions);
         _appSettings.Language = LocalizationService.Current.LanguageCode;
         _appSettings.DarkTheme = ThemeService.Current.IsDark;
+        // The components window saves the disc tool folders on its own; keep what it wrote.
+        var saved = _settingsService.Load();
+        (_appSettings.DvdToolsDirectory, _appSettings.BluRayToolsDirectory) = (saved.DvdToolsDirectory, saved.BluRayToolsDirectory);
         try { _settingsService.Save(_appSettings); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -183,10 +186,7 @@ public partial class MainWindow
         var dialog = new OpenFolderDialog { Title = T("Choose output folder") };
         if (Directory.Exists(OutputFolderText.Text.Trim())) dialog.InitialDirectory = OutputFolderText.Text.Trim();
         if (dialog.ShowDialog(this) == true)
-        {
             OutputFolderText.Text = dialog.FolderName;
-            UpdateProDestinationHelp();
-        }
     }
 
     private void LanguageCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -195,7 +195,8 @@ public partial class MainWindow
         LocalizationService.Current.SetLanguage(language.Code);
         foreach (Window window in Application.Current.Windows)
             LocalizationService.Current.Apply(window);
-        PresetCombo.Items.Refresh();
+        // Rebuilt rows take the new language: their buttons through LocalizeOnLoad, their texts through the bindings.
+        foreach (var list in new ItemsControl[] { PresetCombo, DeviceCombo, QueueList }) list.Items.Refresh();
         InitializeProWorkspace();
         UpdateFormatPage();
         UpdateProDestinationHelp();

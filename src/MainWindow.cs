@@ -153,6 +153,7 @@ public partial class MainWindow : Window
             // returns without touching controls.
             _hardware = ApplyProAccelerationPreferences(await new HardwareEncoderService(_locator).DetectAsync(_lifetime.Token));
             HardwareSummaryText.Text = _hardware.Summary;
+            UpdateQueueState();
             DetailStatusText.Text = T("Ready. Video preview, trimming, joining and local conversion are available.");
         }
         catch (OperationCanceledException) { return; }

@@ -14,10 +14,12 @@ public class AiTests
         var (width, height) = (203, 150);
         var pixels = new byte[width * height * 4];
         new Random(7).NextBytes(pixels);
-        using var inference = new ProAiInference(Model, cpu: true);
+        // The GPU is asked for first, as the AI panel does; with no DirectML here the processor takes over.
+        using var inference = new ProAiInference(Model, cpu: false);
 
         var result = inference.Upscale4Frame(new ProAiFrame(width, height, pixels), null, CancellationToken.None);
 
+        Assert.True(inference.FellBackToCpu);
         Assert.Equal((width * 4, height * 4), (result.Width, result.Height));
         for (var y = 0; y < result.Height; y++)
             for (var x = 0; x < result.Width; x++)

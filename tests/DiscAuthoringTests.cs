@@ -79,12 +79,14 @@ public class DiscAuthoringTests
     }
 
     [Fact]
-    public async Task UnconfiguredToolFolderIsRefused()
+    public async Task UnconfiguredToolFolderIsRefusedUntilTheFoldersAreSaved()
     {
         var tools = ConfigureTools(dvd: false);
         var folder = TestEnvironment.NewFolder();
 
         Assert.False(tools.IsDvdConfigured);
         await Assert.ThrowsAsync<InvalidOperationException>(() => new DiscAuthoringService(Locator, tools).AuthorAsync([], new DiscAuthoringOptions { OutputDirectory = folder }, CancellationToken.None));
+        ConfigureTools();
+        Assert.True(tools.IsDvdConfigured);
     }
 }

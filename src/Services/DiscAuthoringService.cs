@@ -183,13 +183,15 @@ public sealed class DiscAuthoringService(FfmpegLocator locator, DiscToolLocator 
         var columns = titles.Count > 8 ? 2 : 1;
         var rows = (titles.Count + columns - 1) / columns;
         var line = Math.Min(40, (height - 160) / rows);
-        var labels = new List<string> { $"drawtext=text={Escape(discTitle)}:expansion=none:fontsize=36:fontcolor={text}:x=60:y=50" };
+        // Windows builds of ffmpeg often have no fontconfig default font, so the menu names one there.
+        var font = OperatingSystem.IsWindows() ? ":fontfile=" + Escape(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "segoeui.ttf")) : string.Empty;
+        var labels = new List<string> { $"drawtext=text={Escape(discTitle)}{font}:expansion=none:fontsize=36:fontcolor={text}:x=60:y=50" };
         var bars = new List<string>();
         for (var index = 0; index < titles.Count; index++)
         {
             // Column by column, so spumux's column order numbers the buttons like the titles.
             var (x, y) = (70 + index / rows * (canvas - 100) / columns, 120 + index % rows * line);
-            labels.Add($"drawtext=text={Escape($"{index + 1}. {titles[index].Name}")}:expansion=none:fontsize={Math.Max(12, line * 6 / 10)}:fontcolor={text}:x={x}:y={y}");
+            labels.Add($"drawtext=text={Escape($"{index + 1}. {titles[index].Name}")}{font}:expansion=none:fontsize={Math.Max(12, line * 6 / 10)}:fontcolor={text}:x={x}:y={y}");
             bars.Add($"drawbox=x={x}:y={y + line * 7 / 10}:w={(canvas - 140) / columns}:h=4:color={accent}@1:t=fill");
         }
         string background_ = Path.Combine(work, "menu.png"), highlight = Path.Combine(work, "highlight.png"), still = Path.Combine(work, "menu-background.mpg"), menu = Path.Combine(work, "menu.mpg");

@@ -8,14 +8,9 @@ public sealed class DiscToolLocator
     public static readonly string[] DvdTools = ["dvdauthor.exe", "spumux.exe", "mkisofs.exe"];
     public const string BluRayTool = "tsMuxeR.exe";
 
-    public DiscToolLocator()
-    {
-        var settings = new AppSettingsService().Load();
-        (ToolDirectory, BluRayToolDirectory) = (settings.DvdToolsDirectory, settings.BluRayToolsDirectory);
-    }
-
-    public string ToolDirectory { get; }
-    public string BluRayToolDirectory { get; }
+    // Read when asked, so a locator made before the components window saves sees the new folders.
+    public string ToolDirectory => new AppSettingsService().Load().DvdToolsDirectory;
+    public string BluRayToolDirectory => new AppSettingsService().Load().BluRayToolsDirectory;
     public bool IsDvdConfigured => IsConfigured(ToolDirectory, DvdTools);
     public bool IsBluRayConfigured => IsConfigured(BluRayToolDirectory, BluRayTool);
 
