@@ -27,7 +27,11 @@ public sealed record DiscAuthoringProgress(double Percent, string Phase, string 
 
 /// <summary>A title found in an unencrypted DVD or Blu-ray folder, with the files that hold it in play order.</summary>
 public sealed record DiscSourceTitle(string Id, string Name, TimeSpan Duration, bool IsMainFeature, IReadOnlyList<TimeSpan> Chapters,
-    IReadOnlyList<MediaTrackMetadata> AudioTracks, IReadOnlyList<MediaTrackMetadata> SubtitleTracks, IReadOnlyList<string> SourceFiles);
+    IReadOnlyList<MediaTrackMetadata> AudioTracks, IReadOnlyList<MediaTrackMetadata> SubtitleTracks, IReadOnlyList<string> SourceFiles)
+{
+    /// <summary>A DVD title's cells as inclusive 2048-byte sector ranges across its title set's VOB parts; empty for a Blu-ray clip.</summary>
+    public IReadOnlyList<(long First, long Last)> Sectors { get; init; } = [];
+}
 
 public sealed record DiscSourceScanResult(IReadOnlyList<DiscSourceTitle> Titles, IReadOnlyList<DiscSourceTitle> FilteredTitles);
 
