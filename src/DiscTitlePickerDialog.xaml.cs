@@ -80,7 +80,7 @@ public partial class DiscTitlePickerDialog : Window
         SelectAllButton.Content = T("Select all");
         ClearAllButton.Content = T("Clear all");
         CancelDialogButton.Content = T("Cancel");
-        AddSelectedButton.Content = T("Select titles to add");
+        AddSelectedButton.Content = T("Add selected");
         UnencryptedText.Text = T("Only unencrypted DVD-Video and Blu-ray folder structures are supported.");
         NoDecryptionText.Text = T("This importer does not decrypt or bypass CSS, AACS, BD+, or other access controls.");
 

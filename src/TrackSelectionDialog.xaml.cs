@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using FreeVideoConverter.Models;
 using FreeVideoConverter.Services;
 
@@ -101,7 +102,9 @@ public partial class TrackSelectionDialog : Window
             // first selected one, or else the first audio row.
             row.IsSelected = !_singleAudioTrack || row.Kind != TrackKind.Audio || ReferenceEquals(row, selectedAudio);
         }
-        // The refresh re-reads every cell from the rows after the bulk change.
+        // The refresh re-reads every cell from the rows after the bulk change. An open cell edit is
+        // committed first, since the grid refuses a refresh during one.
+        TrackGrid.CommitEdit(DataGridEditingUnit.Row, true);
         TrackGrid.Items.Refresh();
     }
 
@@ -111,6 +114,7 @@ public partial class TrackSelectionDialog : Window
         {
             row.IsSelected = false;
         }
+        TrackGrid.CommitEdit(DataGridEditingUnit.Row, true);
         TrackGrid.Items.Refresh();
     }
 
@@ -167,7 +171,7 @@ public partial class TrackSelectionDialog : Window
         // value still being typed would be missed by validation and by the write-back.
         TrackGrid.CommitEdit();
         TrackGrid.CommitEdit();
-        if (_singleAudioTrack && !Rows.Any(row => row.Kind == TrackKind.Audio && row.IsSelected))
+        if (_singleAudioTrack && Rows.Any(row => row.Kind == TrackKind.Audio) && !Rows.Any(row => row.Kind == TrackKind.Audio && row.IsSelected))
         {
             MessageBox.Show(
                 this,

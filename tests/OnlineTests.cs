@@ -92,6 +92,10 @@ public class OnlineTests
         var wrongSize = new HttpClient(new Responder(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[1024]) }));
         await Assert.ThrowsAsync<IOException>(() => new DenoRuntimeService(wrongSize, TestEnvironment.NewFolder()).EnsureAsync(null, CancellationToken.None));
 
+        // A download with no declared length goes into a version folder that does not exist yet.
+        var undeclared = new HttpClient(new Responder(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[1024]) { Headers = { ContentLength = null } } }));
+        await Assert.ThrowsAsync<IOException>(() => new DenoRuntimeService(undeclared, Path.Combine(TestEnvironment.NewFolder(), DenoRuntimeService.Version)).EnsureAsync(null, CancellationToken.None));
+
         var redirect = new HttpClient(new Responder(_ => new HttpResponseMessage(HttpStatusCode.Found) { Headers = { Location = new Uri("https://downloads.example.test/deno.zip") } }));
         var folder = TestEnvironment.NewFolder();
         await Assert.ThrowsAsync<InvalidDataException>(() => new DenoRuntimeService(redirect, folder).EnsureAsync(null, CancellationToken.None));

@@ -195,7 +195,7 @@ public sealed class CustomPresetService
         // ToSettings calls First on this same lookup. This check guarantees that lookup succeeds
         // for any validated profile.
         if (!PresetCatalog.All.Any(preset => preset.Id == profile.BasePresetId)) throw new InvalidDataException("The base output preset is unknown.");
-        if (profile.Resolution.Length > 64 || profile.FrameRate.Length > 64 || profile.Resolution.Any(char.IsControl) || profile.FrameRate.Any(char.IsControl)) throw new InvalidDataException("Preset text values are invalid.");
+        if (profile.Resolution is null || profile.FrameRate is null || profile.Resolution.Length > 64 || profile.FrameRate.Length > 64 || profile.Resolution.Any(char.IsControl) || profile.FrameRate.Any(char.IsControl)) throw new InvalidDataException("Preset text values are invalid.");
         FrameRateValue.ValidateSetting(profile.FrameRate);
         // Quality 1–51, audio 0–10000, video 100–200000 kbps and size 1–1000000 MB are inclusive
         // bounds. Undefined enum numbers read from JSON are rejected.

@@ -17,10 +17,12 @@ public sealed partial class DenoRuntimeService
     private const string ExpectedSha256 = "98f8c2a2d470e4ccb04c935c86ff8050817d877762aec5eaeeb9e409ccb3b9fd";
     private readonly HttpClient _client;
     private readonly string _target;
+    private readonly bool _defaultFolder;
 
     public DenoRuntimeService(HttpClient? client = null, string? installationDirectory = null)
     {
         _client = client ?? DefaultClient;
+        _defaultFolder = installationDirectory is null;
         var versionDirectory = installationDirectory ?? AppDataPaths.UnderProduct("Tools", "Deno", Version);
         if (!Path.IsPathFullyQualified(versionDirectory)) throw new ArgumentException("The component folder must be absolute.");
         _target = Path.Combine(Path.GetFullPath(versionDirectory), "deno.exe");
@@ -35,6 +37,10 @@ public sealed partial class DenoRuntimeService
     public static bool IsAvailable =>
         ToolIntegrityVerifier.VerifyFile(ResolvePath(), ExpectedSha256);
 
+    // A verified packaged runtime serves only the default folder; a custom folder holds its own.
+    private string? ReadyPath =>
+        ToolIntegrityVerifier.VerifyFile(_target, ExpectedSha256) ? _target : _defaultFolder && IsAvailable ? ResolvePath() : null;
+
     public static bool RequiredForUrl(string value)
     {
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri)) return false;
@@ -48,13 +54,14 @@ public sealed partial class DenoRuntimeService
     {
         // The check is repeated after acquiring the gate, so concurrent callers install at most
         // once. Later waiters return the already verified file.
-        if (IsAvailable) return _target;
+        if (ReadyPath is { } ready) return ready;
         await InstallGate.WaitAsync(cancellationToken);
         try
         {
-            if (IsAvailable) return _target;
+            if (ReadyPath is { } installed) return installed;
             var directory = Path.GetDirectoryName(_target)!;
             AssertSafeDirectory(directory);
+            Directory.CreateDirectory(directory);
             var archive = _target + ".download.zip";
             // Process id plus tick count gives each attempt its own extraction folder. CreateNew
             // below then never overwrites leftovers.

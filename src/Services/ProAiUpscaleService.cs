@@ -42,6 +42,9 @@ public sealed class ProAiUpscaleService : IDisposable
                 _inference = null;
             }
             _operationGate.Release();
+            // A Dispose call between the check above and the release also found the gate taken, so
+            // it is repeated once the gate is free.
+            if (Volatile.Read(ref _disposeRequested)) Dispose();
         }
     }
 
